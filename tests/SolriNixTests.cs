@@ -155,6 +155,16 @@ namespace Tests
             driver.SocketClose();
             Assert.Equal("*OPC?\r\n*OPC?\r\n", Read(stream, 14));
             Assert.Equal(0, stream.Read(new byte[1], 0, 1));
+
+            NetworkStream cut = Connect();
+            Task.Run(() =>
+            {
+                Read(cut, 7);
+                Write(cut, "partial");
+                cut.Close();
+            });
+            Task prompt = Task.Run(() => AssertFails(() => driver.Prompt("*IDN?", 5000, out reply), "Timeout while reading from 127.0.0.1 "));
+            Assert.True(prompt.Wait(10000));
         }
 
         [Fact]

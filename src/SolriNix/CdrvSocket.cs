@@ -141,6 +141,8 @@ namespace SolriNix
                 {
                     outdata += Encoding.ASCII.GetString(rbuffer, 0, nbytes);
                 }
+                else
+                    throw new Exception("Connection closed before the line terminator");
             }
             while (!outdata.Contains("\n") || client.Available > 0);
         } 
