@@ -20,7 +20,8 @@ namespace CalpodExec
 
         private void DoMain(string[] args)
         {
-            StartCalpod(args);
+            if (!StartCalpod(args))
+                Environment.ExitCode = 1;
             try
             {
                 // Every path through StartCalpod already closes the socket, and errors here are
