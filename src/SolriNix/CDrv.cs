@@ -5,7 +5,7 @@ using System.Diagnostics;
 namespace SolriNix
 {
     /// <summary>
-    /// Base for instrument drivers. Init is the only way shown that registers a driver, and only
+    /// Base for instrument drivers. Init is the only way that registers a driver, and only
     /// when Open succeeds.
     /// </summary>
     public abstract class CDrv
@@ -14,7 +14,7 @@ namespace SolriNix
         #region Variables and constructors
 
         /// <summary>
-        /// Shared by every driver type. Nothing shown ever removes an entry, so a closed driver
+        /// Shared by every driver type. Nothing ever removes an entry, so a closed driver
         /// stays findable by address.
         /// </summary>
         private static List<CDrv> DriverInstances = new List<CDrv>();
