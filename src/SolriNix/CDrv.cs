@@ -143,8 +143,7 @@ namespace SolriNix
             // symbols are present.
             StackTrace CallStack = new StackTrace(0,true);
             
-            System.Diagnostics.StackFrame FrameWithException = new StackFrame();
-            FrameWithException = CallStack.GetFrame(1);
+            StackFrame FrameWithException = CallStack.GetFrame(1);
             
             string AddressString = this.Address;
             if (AddressString == null)
